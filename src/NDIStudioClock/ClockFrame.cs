@@ -2,11 +2,6 @@ using System.Drawing;
 
 namespace NDIStudioClock;
 
-/// <summary>
-/// Countdown is a face of its own; the Countdown flag on a frame adds a countdown to any layout.
-/// </summary>
-public enum ClockLayout { AnalogueAndDigital, Analogue, Digital, DigitalWithFractions, Countdown }
-
 // Immutable description of one frame to render.
 public readonly record struct ClockFrame(
    System.DateTime Now,

@@ -23,7 +23,7 @@ public sealed class ClockSettings
     /// The labels are what gets stored in ClockFormat, so renaming one makes older saved settings
     /// fall back to AnalogueAndDigital.
     /// </summary>
-    public static readonly (ClockLayout Layout, string Label)[] Layouts =
+    public static readonly (ClockLayout layout, string name)[] Layouts =
     {
         (ClockLayout.AnalogueAndDigital, "Analogue and Digital"),
         (ClockLayout.Analogue, "Analogue only"),
