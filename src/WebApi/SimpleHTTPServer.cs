@@ -245,7 +245,6 @@ public class SimpleHTTPServer
         var item = new Dictionary<string, object>
         {
             ["name"] = group.Name,
-            ["groupType"] = group.GroupType.ToString(),
             ["buttons"] = (group.Buttons ?? new WebButton[0])
                 .Select(b => new { name = b.Name, id = b.Id, state = b.State }).ToArray(),
         };
@@ -277,7 +276,9 @@ public class SimpleHTTPServer
             .Append("</style></head><body><h1>Studio Clock</h1>");
         foreach (var group in m_controls)
         {
-            html.Append("<h2>").Append(Html(group.Name)).Append("</h2>");
+            // A text box or combo box carries its name on its label instead.
+            if (!(group is WebTextBox) && !(group is WebComboBox))
+                html.Append("<h2>").Append(Html(group.Name)).Append("</h2>");
             foreach (var button in group.Buttons ?? new WebButton[0])
             {
                 if (button == null)
