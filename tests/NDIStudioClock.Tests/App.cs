@@ -53,6 +53,14 @@ public sealed class App : IDisposable
         Pump(50);
     }
 
+    /// <summary>A key pressed in a control, as its KeyDown handlers see it.</summary>
+    public static void Press(Control control, Keys keys)
+    {
+        typeof(Control).GetMethod("OnKeyDown", BindingFlags.NonPublic | BindingFlags.Instance)!
+            .Invoke(control, [new KeyEventArgs(keys)]);
+        Pump(20);
+    }
+
     /// <summary>The next frame the NDI stand-in receives under the given source name.</summary>
     public Frame NextFrame(string source = "Studio Clock")
     {
