@@ -767,6 +767,8 @@ public sealed class TimeField : FieldBox
         // Dots become colons, so "9.30" reads as 9:30. Unparseable text is replaced by the last
         // good value rather than raising an error.
         string raw = Box.Text.Trim().Replace('.', ':');
+        // A lone hour digit is padded, so "930" fits hhmm.
+        if (raw.Length is 3 or 5 && raw.All(char.IsDigit)) raw = "0" + raw;
         // Exact formats are tried first, so "930" or "9:30" become 09:30:00. Anything else falls
         // back to a general date parse and takes only its time of day. The ">= Zero" test is
         // always true; it is there so the assignment to ts can sit inside the condition.
