@@ -216,28 +216,22 @@ public class SimpleHTTPServer
 
     private void Call(HttpListenerResponse response, string id, string value)
     {
-        WebComboBox combo;
+        int status;
         lock (m_lock)
         {
             bool known = Buttons().Any(b => b.Id == id)
                 || m_controls.OfType<WebTextBox>().Any(t => t.Id == id)
                 || m_controls.OfType<WebComboBox>().Any(c => c.Id == id);
-            if (!known)
+            status = !known ? 404 : value == null ? 400 : 200;
+            if (status == 200)
             {
-                Answer(response, 404, "text/plain", "No control " + id);
-                return;
+                foreach (var combo in m_controls.OfType<WebComboBox>().Where(c => c.Id == id))
+                    combo.SelectedValue = value;
             }
-            if (value == null)
-            {
-                Answer(response, 400, "text/plain", "A value is required");
-                return;
-            }
-            combo = m_controls.OfType<WebComboBox>().FirstOrDefault(c => c.Id == id);
-            if (combo != null)
-                combo.SelectedValue = value;
         }
-        OnApiCall?.Invoke(id, value);
-        Answer(response, 200, "text/plain", "OK");
+        if (status == 200)
+            OnApiCall?.Invoke(id, value);
+        Answer(response, status, "text/plain", status == 404 ? "No control " + id : status == 400 ? "A value is required" : "OK");
     }
 
     private static object Describe(ButtonGroup group)

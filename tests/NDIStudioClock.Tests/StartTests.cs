@@ -1,3 +1,4 @@
+using System.Reflection;
 using NDIStudioClock.UI;
 
 namespace NDIStudioClock.Tests;
@@ -12,6 +13,9 @@ public class StartTests
         Assert.Equal((1280, 720), (frame.Width, frame.Height));
         Assert.Equal("NDI \"Studio Clock\"  ·  no receivers", app.Get<Control>("_ndiStatus").Text);
         Assert.StartsWith("NDI 6.0.0   ·   Settings: ", app.Get<Label>("_footer").Text);
+        var preview = app.Get<PreviewPanel>("_preview");
+        Assert.True(preview.ImageRect.Width > 300);
+        Assert.NotNull(typeof(PreviewPanel).GetField("_frame", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(preview));
     }
 
     [Fact]
