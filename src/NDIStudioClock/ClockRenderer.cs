@@ -167,8 +167,10 @@ public sealed class ClockRenderer : IDisposable
     private static string Remaining(in ClockFrame f)
     {
         // Whole seconds from now until the target time of day, e.g. target 14:00:00 at 13:59:30
-        // gives 30, shown as -00:00:30.
+        // gives 30, shown as -00:00:30. A target more than 12 hours back is tomorrow's, so target
+        // 00:10:00 at 23:55:00 gives 900.
         int left = (int)f.CountdownTime.TotalSeconds - (int)f.Now.TimeOfDay.TotalSeconds;
+        if (left < -43200) left += 86400;
         // Zero and past targets show "+", so the display counts up after the target passes.
         string sign = left > 0 ? "-" : "+";
         // The sign is escaped as a literal; the magnitude comes from the hh, mm and ss fields,
@@ -288,6 +290,7 @@ public sealed class ClockRenderer : IDisposable
     {
         // Same remaining-time rule as Remaining, e.g. target 09:00:00 at 09:00:05 shows +00:00:05.
         int remainingSeconds = (int)f.CountdownTime.TotalSeconds - (int)f.Now.TimeOfDay.TotalSeconds;
+        if (remainingSeconds < -43200) remainingSeconds += 86400;
         string sign = remainingSeconds > 0 ? "-" : "+";
         string remaining = TimeSpan.FromSeconds(remainingSeconds).ToString(@"\" + sign + @"hh\:mm\:ss");
 
@@ -338,7 +341,8 @@ public sealed class ClockRenderer : IDisposable
            font.Dispose();
         _center.Dispose();
         _info.Dispose();
-        // Disposed last; the unmanaged font buffer is never freed here.
+        // The collection reads from the unmanaged font buffer, so the buffer is freed after it.
         _fonts.Dispose();
+        Marshal.FreeCoTaskMem(_fontData);
     }
 }

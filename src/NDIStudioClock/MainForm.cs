@@ -26,6 +26,7 @@ public sealed class MainForm : Form
     private NdiSender? _sender;
     private NdiVideoFrame? _frame;
     private string? _ndiError;
+    private string? _senderError;
     private string _ndiVersion = "";
 
     // Web control
@@ -502,13 +503,14 @@ public sealed class MainForm : Form
     {
         _sender?.Dispose();
         _sender = null;
+        _senderError = null;
         if (_ndiError != null) return;
         try
         {
             _sender = new NdiSender(string.IsNullOrWhiteSpace(_s.SourceName) ? "Studio Clock" : _s.SourceName,
                 false, null);
         }
-        catch (Exception ex) { _ndiError = ex.Message; }
+        catch (Exception ex) { _senderError = ex.Message; }
         RefreshNdiStatus();
     }
 
@@ -535,10 +537,10 @@ public sealed class MainForm : Form
 
     private void RefreshNdiStatus()
     {
-        if (_ndiError != null)
+        if (_ndiError != null || _senderError != null)
         {
             _ndiStatus.LightColor = Theme.Error;
-            _ndiStatus.Text = _ndiError;
+            _ndiStatus.Text = _ndiError ?? _senderError;
         }
         else if (_sender == null)
         {
@@ -587,9 +589,11 @@ public sealed class MainForm : Form
         if (second == _lastSecond) return;
         _lastSecond = second;
 
-        // Reaching zero arms on air (and ends the countdown)
+        // Reaching zero arms on air (and ends the countdown); a target more than 12 hours back is
+        // tomorrow's, so one set past midnight has not passed yet
         bool showCountdown = _countdownEnable.Checked;
-        if (showCountdown && _autoOnAir.Checked && _countdownTime.Value < now.TimeOfDay)
+        var left = _countdownTime.Value - now.TimeOfDay;
+        if (showCountdown && _autoOnAir.Checked && left < TimeSpan.Zero && left >= TimeSpan.FromHours(-12))
         {
             OnAir = true;
             showCountdown = false;
@@ -718,7 +722,7 @@ public sealed class MainForm : Form
     private void SetCountdownFromNow(int minutes)
     {
         var target = DateTime.Now.AddMinutes(minutes);
-        _countdownTime.Value = new TimeSpan(target.Hour, target.Minute, 0);
+        _countdownTime.Value = new TimeSpan(target.Hour, target.Minute, target.Second);
         if (!_countdownEnable.Checked) _countdownEnable.Checked = true;
     }
 

@@ -84,10 +84,14 @@ public class ClockTests
         var before = DateTime.Now.AddMinutes(5);
         Descendants(app.Form).OfType<Button>().Single(b => b.Text == "+5 min").PerformClick();
         var after = DateTime.Now.AddMinutes(5);
-        Assert.True(new[] { before, after }.Any(t => time.Value == new TimeSpan(t.Hour, t.Minute, 0)), time.Value.ToString());
+        Assert.True(new[] { before, after }.Any(t => time.Value == new TimeSpan(t.Hour, t.Minute, t.Second)), time.Value.ToString());
         Assert.True(app.Get<ToggleSwitch>("_countdownEnable").Checked);
 
         app.Get<ToggleSwitch>("_autoOnAir").Checked = true;
+        // More than 12 hours back is tomorrow's time (reached only when this runs after 13:00)
+        time.Value = DateTime.Now.TimeOfDay - TimeSpan.FromHours(13);
+        app.NextFrame();
+        Assert.False(app.Get<bool>("_onAirState"));
         time.Value = DateTime.Now.TimeOfDay - TimeSpan.FromMinutes(1);
         app.NextFrame();
         Assert.True(app.Get<bool>("_onAirState"));
@@ -98,11 +102,12 @@ public class ClockTests
     public void RemainingTimeCountsDownThenUp()
     {
         var remaining = typeof(ClockRenderer).GetMethod("Remaining", BindingFlags.NonPublic | BindingFlags.Static)!;
-        string At(int h, int m, int s) => (string)remaining.Invoke(null, [new ClockFrame(DateTime.Today.Add(new TimeSpan(h, m, s)),
-            ClockLayout.Countdown, false, false, Color.Black, OnAir, OffAir, false, true, true, "", new TimeSpan(14, 0, 0), null!)])!;
+        string At(int h, int m, int s, int target = 14) => (string)remaining.Invoke(null, [new ClockFrame(DateTime.Today.Add(new TimeSpan(h, m, s)),
+            ClockLayout.Countdown, false, false, Color.Black, OnAir, OffAir, false, true, true, "", new TimeSpan(target, 0, 0), null!)])!;
         Assert.Equal("-00:00:30", At(13, 59, 30));
         Assert.Equal("+00:00:00", At(14, 0, 0));
         Assert.Equal("+00:00:05", At(14, 0, 5));
+        Assert.Equal("-00:15:00", At(23, 45, 0, target: 0));
     }
 
     [Fact]

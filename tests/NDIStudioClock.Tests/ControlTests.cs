@@ -29,6 +29,12 @@ public class ControlTests
         Assert.Equal(new TimeSpan(0, 0, 30), field.Value);
         App.Press(field.Inner, Keys.Down);
         Assert.Equal(new TimeSpan(23, 59, 30), field.Value);
+
+        field.Active = false;
+        App.Press(field.Inner, Keys.Up);
+        typeof(Control).GetMethod("OnMouseWheel", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
+            .Invoke(field.Inner, [new MouseEventArgs(MouseButtons.None, 0, 0, 0, 120)]);
+        Assert.Equal(new TimeSpan(23, 59, 30), field.Value);
     }
 
     [Fact]

@@ -178,8 +178,7 @@ public sealed class ValueBox : FieldBox
 
     private void OnBoxKeyDown(object? sender, KeyEventArgs e)
     {
-        // An inactive box is read-only, so stepping is ignored too. TimeField has no such check
-        // and still steps when inactive.
+        // An inactive box is read-only, so stepping is ignored too.
         if (!Active)
             return;
         switch (e.KeyCode)
@@ -732,6 +731,7 @@ public sealed class TimeField : FieldBox
         Box.Leave += (_, _) => Commit();
         Box.MouseWheel += (_, e) =>
         {
+            if (!Active) return;
             Commit();
             Value += TimeSpan.FromMinutes(Math.Sign(e.Delta));
             if (e is HandledMouseEventArgs h)
@@ -781,6 +781,9 @@ public sealed class TimeField : FieldBox
 
     private void OnBoxKeyDown(object? sender, KeyEventArgs e)
     {
+        // An inactive field is read-only, so stepping is ignored too.
+        if (!Active)
+            return;
         switch (e.KeyCode)
         {
             case Keys.Enter:
