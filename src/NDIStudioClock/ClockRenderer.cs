@@ -164,13 +164,18 @@ public sealed class ClockRenderer : IDisposable
         }
     }
 
+    // Whole seconds from now until the target time of day, e.g. target 14:00:00 at 13:59:30 gives
+    // 30. A target more than 12 hours back is tomorrow's, so target 00:10:00 at 23:55:00 gives 900.
+    public static int SecondsLeft(TimeSpan target, DateTime now)
+    {
+        int left = (int)target.TotalSeconds - (int)now.TimeOfDay.TotalSeconds;
+        return left < -43200 ? left + 86400 : left;
+    }
+
     private static string Remaining(in ClockFrame f)
     {
-        // Whole seconds from now until the target time of day, e.g. target 14:00:00 at 13:59:30
-        // gives 30, shown as -00:00:30. A target more than 12 hours back is tomorrow's, so target
-        // 00:10:00 at 23:55:00 gives 900.
-        int left = (int)f.CountdownTime.TotalSeconds - (int)f.Now.TimeOfDay.TotalSeconds;
-        if (left < -43200) left += 86400;
+        // Target 14:00:00 at 13:59:30 is shown as -00:00:30.
+        int left = SecondsLeft(f.CountdownTime, f.Now);
         // Zero and past targets show "+", so the display counts up after the target passes.
         string sign = left > 0 ? "-" : "+";
         // The sign is escaped as a literal; the magnitude comes from the hh, mm and ss fields,
@@ -289,8 +294,7 @@ public sealed class ClockRenderer : IDisposable
     private void DrawCountdown(Graphics g, Brush brush, int w, int h, in ClockFrame f)
     {
         // Same remaining-time rule as Remaining, e.g. target 09:00:00 at 09:00:05 shows +00:00:05.
-        int remainingSeconds = (int)f.CountdownTime.TotalSeconds - (int)f.Now.TimeOfDay.TotalSeconds;
-        if (remainingSeconds < -43200) remainingSeconds += 86400;
+        int remainingSeconds = SecondsLeft(f.CountdownTime, f.Now);
         string sign = remainingSeconds > 0 ? "-" : "+";
         string remaining = TimeSpan.FromSeconds(remainingSeconds).ToString(@"\" + sign + @"hh\:mm\:ss");
 

@@ -589,11 +589,10 @@ public sealed class MainForm : Form
         if (second == _lastSecond) return;
         _lastSecond = second;
 
-        // Reaching zero arms on air (and ends the countdown); a target more than 12 hours back is
-        // tomorrow's, so one set past midnight has not passed yet
+        // Reaching zero arms on air (and ends the countdown), by the same rule the countdown is
+        // drawn with, so a target set past midnight has not passed yet
         bool showCountdown = _countdownEnable.Checked;
-        var left = _countdownTime.Value - now.TimeOfDay;
-        if (showCountdown && _autoOnAir.Checked && left < TimeSpan.Zero && left >= TimeSpan.FromHours(-12))
+        if (showCountdown && _autoOnAir.Checked && ClockRenderer.SecondsLeft(_countdownTime.Value, now) <= 0)
         {
             OnAir = true;
             showCountdown = false;
