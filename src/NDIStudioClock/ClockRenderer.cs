@@ -26,14 +26,14 @@ public sealed class ClockRenderer : IDisposable
     private readonly Font _arial100 = new("Arial", 100);
     private readonly Font _arial180 = new("Arial", 180);
     private readonly Font _fpsFont = new("Arial Black", 16);
-    private readonly Font _dotted;
-    private readonly Font _dottedLarge;
+    private readonly Font _segment;
+    private readonly Font _segmentLarge;
     private readonly Font _infoFont = new("Arial", 34);
     private readonly Font _infoCountdown = new("Arial", 72);
     private readonly Font _columnCountdownText = new("Arial", 44);
     private readonly Font _columnCountdown = new("Arial", 96);
-    private readonly Font _dottedInfo;
-    private readonly Font _dottedColumn;
+    private readonly Font _segmentInfo;
+    private readonly Font _segmentColumn;
     private int _fpsCount;
 
     private readonly StringFormat _center = new() { Alignment = StringAlignment.Center };
@@ -52,10 +52,10 @@ public sealed class ClockRenderer : IDisposable
         _fonts.AddMemoryFont(_fontData, buffer.Length);
         // The collection holds only the one embedded font, so Families[0] is the seven-segment
         // family.
-        _dotted = new Font(_fonts.Families[0], 80);
-        _dottedLarge = new Font(_fonts.Families[0], 170);
-        _dottedInfo = new Font(_fonts.Families[0], 66);
-        _dottedColumn = new Font(_fonts.Families[0], 90);
+        _segment = new Font(_fonts.Families[0], 80);
+        _segmentLarge = new Font(_fonts.Families[0], 170);
+        _segmentInfo = new Font(_fonts.Families[0], 66);
+        _segmentColumn = new Font(_fonts.Families[0], 90);
     }
 
     // Renders one frame into target. target's current pixel content is
@@ -64,7 +64,7 @@ public sealed class ClockRenderer : IDisposable
     {
         using var g = Graphics.FromImage(target);
         g.SmoothingMode = SmoothingMode.HighQuality;
-        g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAlias;
+        g.TextRenderingHint = TextRenderingHint.AntiAlias;
 
         // 1080p targets draw the 1280x720 layout scaled up by 1.5.
         if (target.Width == 1920) g.ScaleTransform(1.5f, 1.5f);
@@ -112,7 +112,7 @@ public sealed class ClockRenderer : IDisposable
         switch (f.Layout)
         {
             case ClockLayout.AnalogueAndDigital:
-                DrawDigitalAt(g, dim, _dottedInfo, Rectangle.FromLTRB(30, 390, 630, 510), f, 24);
+                DrawDigitalAt(g, dim, _segmentInfo, Rectangle.FromLTRB(30, 390, 630, 510), f, 24);
                 DrawAnalogue(g, fg, 330, 350, 0.4 * h, 0.233 * h, 0.3125 * h, f.Now, f.ShowHands);
                 break;
             case ClockLayout.Analogue:
@@ -120,7 +120,7 @@ public sealed class ClockRenderer : IDisposable
                 break;
             case ClockLayout.Digital:
             case ClockLayout.DigitalWithFractions:
-                DrawDigitalAt(g, fg, _dottedColumn, Rectangle.FromLTRB(10, h / 2 - 90, 650, h / 2 + 90), f, 30);
+                DrawDigitalAt(g, fg, _segmentColumn, Rectangle.FromLTRB(10, h / 2 - 90, 650, h / 2 + 90), f, 30);
                 break;
             case ClockLayout.Countdown:
                 // With no countdown set, the Countdown layout leaves the left column empty.
@@ -148,8 +148,8 @@ public sealed class ClockRenderer : IDisposable
         }
 
         // A countdown drawn in the left column is not repeated on the right.
-        bool counntown = f.Countdown && !countdownLayout;
-        int countdownTop = counntown ? 530 : h - 40;
+        bool countdownOnRight = f.Countdown && !countdownLayout;
+        int countdownTop = countdownOnRight ? 530 : h - 40;
         // Info text is skipped when fewer than 20 pixels remain above the countdown or the bottom
         // margin.
         if (!string.IsNullOrWhiteSpace(f.InfoText) && countdownTop > logoY + 20)
@@ -157,7 +157,7 @@ public sealed class ClockRenderer : IDisposable
             g.DrawString(f.InfoText, _infoFont, fg, new RectangleF(680, logoY, 560, countdownTop - logoY), _info);
         }
 
-        if (counntown)
+        if (countdownOnRight)
         {
             g.DrawString(f.CountdownText, _infoFont, fg, Rectangle.FromLTRB(680, 545, 1240, 605), _center);
             g.DrawString(Remaining(f), _infoCountdown, fg, Rectangle.FromLTRB(680, 605, 1240, h), _center);
@@ -199,7 +199,7 @@ public sealed class ClockRenderer : IDisposable
     {
         using var g = Graphics.FromImage(target);
         g.SmoothingMode = SmoothingMode.HighQuality;
-        g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAlias;
+        g.TextRenderingHint = TextRenderingHint.AntiAlias;
         int w = target.Width, h = target.Height;
         g.Clear(background);
 
@@ -221,10 +221,10 @@ public sealed class ClockRenderer : IDisposable
     {
         // These layouts put a wide, short logo strip at the bottom; the others put a 300x200 box
         // above centre.
-        bool three = layout is ClockLayout.Digital or ClockLayout.DigitalWithFractions or ClockLayout.Countdown;
+        bool bottomStrip = layout is ClockLayout.Digital or ClockLayout.DigitalWithFractions or ClockLayout.Countdown;
 
-        float boxW = three ? 1280 : 300;
-        float boxH = three ? 100 : 200;
+        float boxW = bottomStrip ? 1280 : 300;
+        float boxH = bottomStrip ? 100 : 200;
         var (lw, lh) = (logo.Width, logo.Height);
         // Fit by the limiting side: a logo relatively wider than the box scales to its width,
         // otherwise to its height.
@@ -232,7 +232,7 @@ public sealed class ClockRenderer : IDisposable
 
         float dw = lw * s;
         float dh = lh * s;
-        g.DrawImage(logo, 640f - dw / 2f, three ? 600 : 100, dw, dh);
+        g.DrawImage(logo, 640f - dw / 2f, bottomStrip ? 600 : 100, dw, dh);
     }
 
     // Analogue dial: second dots on a ring, then hour and minute hands.
@@ -326,13 +326,13 @@ public sealed class ClockRenderer : IDisposable
 
         if (f.Layout == ClockLayout.AnalogueAndDigital)
         {
-            g.DrawString(timeString, _dotted, brush, Rectangle.FromLTRB(w / 2 - 400, h / 2 + 50, w / 2 + 400, h / 2 + 200), _center);
+            g.DrawString(timeString, _segment, brush, Rectangle.FromLTRB(w / 2 - 400, h / 2 + 50, w / 2 + 400, h / 2 + 200), _center);
             if (afternoon)
                 g.DrawString("P\nM", _arial30, brush, Rectangle.FromLTRB(w / 2 + 100, h / 2 + 50, w / 2 + 450, h / 2 + 200), _center);
         }
         else
         {
-            g.DrawString(timeString, _dottedLarge, brush, Rectangle.FromLTRB(50, 50, w - 50, 250), _center);
+            g.DrawString(timeString, _segmentLarge, brush, Rectangle.FromLTRB(50, 50, w - 50, 250), _center);
             if (afternoon)
                 g.DrawString("P\nM", _arial50, brush, Rectangle.FromLTRB(w - 100, 50, w, h), _center);
         }
@@ -341,7 +341,7 @@ public sealed class ClockRenderer : IDisposable
     public void Dispose()
     {
         // Every Font built in the fields and constructor must be listed here or it leaks.
-        foreach (var font in new[] { _dotted, _dottedLarge, _dottedInfo, _dottedColumn, _infoFont, _infoCountdown, _columnCountdownText, _columnCountdown, _arial30, _arial40, _arial50, _arial60, _arial70, _arial100, _arial180, _fpsFont })
+        foreach (var font in new[] { _segment, _segmentLarge, _segmentInfo, _segmentColumn, _infoFont, _infoCountdown, _columnCountdownText, _columnCountdown, _arial30, _arial40, _arial50, _arial60, _arial70, _arial100, _arial180, _fpsFont })
            font.Dispose();
         _center.Dispose();
         _info.Dispose();
