@@ -137,12 +137,12 @@ public sealed class ClockSettings
     /// </summary>
     public static (int Width, int Height, int Fps, int Denom) ParseFormat(string format)
     {
-        var widthKnown = 1280;
-        var heightKnown = 720;
+        var width = 1280;
+        var height = 720;
         if (format.StartsWith("1080"))
         {
-            widthKnown = 1920;
-            heightKnown = 1080;
+            width = 1920;
+            height = 1080;
         }
 
         // Everything after the first 'p' is the rate, e.g. "1080p59.94" gives "59.94".
@@ -151,13 +151,13 @@ public sealed class ClockSettings
         {
             // Fractional rates use a 1001 denominator: 60000/1001 is about 59.94 frames per
             // second.
-            case "59.94": return (widthKnown, heightKnown, 60000, 1001);
-            case "29.97": return (widthKnown, heightKnown, 30000, 1001);
-            case "23.98": return (widthKnown, heightKnown, 24000, 1001);
+            case "59.94": return (width, height, 60000, 1001);
+            case "29.97": return (width, height, 30000, 1001);
+            case "23.98": return (width, height, 24000, 1001);
             default:
                 // Whole rates use denominator 1; an unparseable rate gives 60, e.g. "720p25" gives
                 // (1280, 720, 25, 1).
-                return (widthKnown, heightKnown, int.TryParse(rate, out var fps) ? fps : 60, 1);
+                return (width, height, int.TryParse(rate, out var fps) ? fps : 60, 1);
         }
     }
 
