@@ -19,7 +19,7 @@ namespace NDIStudioClock;
 
 public sealed class MainForm : Form
 {
-    private readonly ClockSettings _s;
+    private readonly ClockSettings _settings;
     private readonly ClockRenderer _renderer = new();
 
     // NDI
@@ -92,10 +92,10 @@ public sealed class MainForm : Form
 
     public MainForm()
     {
-        _s = ClockSettings.Load();
-        _bgColor = new ColorSwatch("Background", _s.Background);
-        _onColor = new ColorSwatch("On air", _s.OnAirColor);
-        _offColor = new ColorSwatch("Off air", _s.OffAirColor);
+        _settings = ClockSettings.Load();
+        _bgColor = new ColorSwatch("Background", _settings.Background);
+        _onColor = new ColorSwatch("On air", _settings.OnAirColor);
+        _offColor = new ColorSwatch("Off air", _settings.OffAirColor);
 
         Text = "Studio Clock";
         try { Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath); } catch { /* default icon */ }
@@ -117,7 +117,7 @@ public sealed class MainForm : Form
         MinimumSize = new Size(1000 + (Width - ClientSize.Width), _minClientHeight + (Height - ClientSize.Height));
 
         InitNdi();
-        var (w, h, n, d) = ClockSettings.ParseFormat(_s.Format);
+        var (w, h, n, d) = ClockSettings.ParseFormat(_settings.Format);
         _frame = new NdiVideoFrame(w, h, n, d, 16f / 9f);
         RecreateSender();
 
@@ -133,7 +133,7 @@ public sealed class MainForm : Form
         Shown += (_, _) =>
         {
             if (_webEnable.Checked) StartWeb();
-            if (_s.Fullscreen) ToggleFullscreen();
+            if (_settings.Fullscreen) ToggleFullscreen();
             RefreshNdiStatus();
             _timer.Start();
         };
@@ -248,11 +248,11 @@ public sealed class MainForm : Form
         var plusOne = SmallButton("+1 min", () => SetCountdownFromNow(1));
         var plusFive = SmallButton("+5 min", () => SetCountdownFromNow(5));
         var plusFifteen = SmallButton("+15 min", () => SetCountdownFromNow(15));
-        var hourTips = new ToolTip();
-        hourTips.SetToolTip(plusOne, "Count down to one minute from now");
-        hourTips.SetToolTip(plusFive, "Count down to five minutes from now");
-        hourTips.SetToolTip(plusFifteen, "Count down to fifteen minutes from now");
-        hourTips.SetToolTip(_countdownTime, "Time of day to count down to (HH:mm:ss). Arrow keys step minutes, Shift+arrows hours.");
+        var countdownTips = new ToolTip();
+        countdownTips.SetToolTip(plusOne, "Count down to one minute from now");
+        countdownTips.SetToolTip(plusFive, "Count down to five minutes from now");
+        countdownTips.SetToolTip(plusFifteen, "Count down to fifteen minutes from now");
+        countdownTips.SetToolTip(_countdownTime, "Time of day to count down to (HH:mm:ss). Arrow keys step minutes, Shift+arrows hours.");
         countdownCard.Controls.Add(new LabeledRow("Text", _countdownText) { CaptionWidth = 80 });
         countdownCard.Controls.Add(new LabeledRow("Time of day",
             new HRow(false, _countdownTime, plusOne, plusFive, plusFifteen)) { CaptionWidth = 80 });
@@ -293,7 +293,7 @@ public sealed class MainForm : Form
         clockCard.FitHeight();
 
         var webCard = new Card { Title = "Web control" };
-        _port.Value = _s.Port;
+        _port.Value = _settings.Port;
         webCard.Controls.Add(new HRow(true,
             new LabeledRow("Port", _port) { Width = 160, CaptionWidth = 40 },
             _webEnable) { Height = 34 });
@@ -331,25 +331,25 @@ public sealed class MainForm : Form
 
     private void ApplySettingsToControls()
     {
-        _sourceName.Text = _s.SourceName;
-        _format.Value = Math.Max(0, Array.IndexOf(ClockSettings.Formats, _s.Format));
-        _transparent.Checked = _s.Transparent;
-        _layout.Value = Array.FindIndex(ClockSettings.Layouts, l => l.layout == _s.Layout);
-        _columns.Value = _s.TwoColumns == true ? 1 : 0;
-        _twelveHour.Checked = _s.Clock12HourFormat;
-        _showHands.Checked = _s.ShowClockHands ?? true;
-        _logoField.Text = _s.Logo;
-        _infoText.Text = NormalizeLines(_s.InfoText);
+        _sourceName.Text = _settings.SourceName;
+        _format.Value = Math.Max(0, Array.IndexOf(ClockSettings.Formats, _settings.Format));
+        _transparent.Checked = _settings.Transparent;
+        _layout.Value = Array.FindIndex(ClockSettings.Layouts, l => l.layout == _settings.Layout);
+        _columns.Value = _settings.TwoColumns ? 1 : 0;
+        _twelveHour.Checked = _settings.Clock12HourFormat;
+        _showHands.Checked = _settings.ShowClockHands ?? true;
+        _logoField.Text = _settings.Logo;
+        _infoText.Text = NormalizeLines(_settings.InfoText);
 
-        int monitor = Array.FindIndex(Screen.AllScreens, sc => sc.DeviceName == _s.FullscreenScreen);
+        int monitor = Array.FindIndex(Screen.AllScreens, sc => sc.DeviceName == _settings.FullscreenScreen);
         _screen.Value = monitor >= 0 ? monitor : Array.FindIndex(Screen.AllScreens, sc => sc.Primary);
-        _countdownText.Text = _s.CountdownText;
-        _countdownTime.Value = _s.CountDownTime.TimeOfDay;
-        _countdownEnable.Checked = _s.CountdownEnable;
-        _autoOnAir.Checked = _s.AutoOnAir;
-        _webEnable.Checked = _s.EnableHttp ?? false;
-        _port.Value = _s.Port;
-        OnAir = _s.OnAir;
+        _countdownText.Text = _settings.CountdownText;
+        _countdownTime.Value = _settings.CountDownTime.TimeOfDay;
+        _countdownEnable.Checked = _settings.CountdownEnable;
+        _autoOnAir.Checked = _settings.AutoOnAir;
+        _webEnable.Checked = _settings.EnableHttp ?? false;
+        _port.Value = _settings.Port;
+        OnAir = _settings.OnAir;
 
         _sourceName.Inner.Leave += (_, _) => CommitSourceName();
         _sourceName.Inner.KeyDown += (_, e) => { if (e.KeyCode == Keys.Enter) { e.Handled = e.SuppressKeyPress = true; CommitSourceName(); } };
@@ -403,33 +403,33 @@ public sealed class MainForm : Form
 
     private void CollectSettings()
     {
-        _s.SourceName = string.IsNullOrWhiteSpace(_sourceName.Text) ? "Studio Clock" : _sourceName.Text.Trim();
-        _s.Format = ClockSettings.Formats[_format.Value ?? 0];
-        _s.OnAir = OnAir;
-        _s.Transparent = _transparent.Checked;
-        _s.Layout = CurrentLayout;
-        _s.TwoColumns = TwoColumns;
-        _s.Clock12HourFormat = _twelveHour.Checked;
-        _s.ShowClockHands = _showHands.Checked;
-        _s.Background = _bgColor.Color;
-        _s.OnAirColor = _onColor.Color;
-        _s.OffAirColor = _offColor.Color;
-        _s.Logo = _logoField.Text.Trim();
-        _s.InfoText = _infoText.Text;
-        _s.FullscreenScreen = SelectedScreen.DeviceName;
-        _s.Fullscreen = _fullscreen != null;
-        _s.CountdownText = _countdownText.Text;
-        _s.CountDownTime = DateTime.Today + _countdownTime.Value;
-        _s.CountdownEnable = _countdownEnable.Checked;
-        _s.AutoOnAir = _autoOnAir.Checked;
-        _s.EnableHttp = _webEnable.Checked;
-        _s.Port = (int)_port.Value;
+        _settings.SourceName = string.IsNullOrWhiteSpace(_sourceName.Text) ? "Studio Clock" : _sourceName.Text.Trim();
+        _settings.Format = ClockSettings.Formats[_format.Value ?? 0];
+        _settings.OnAir = OnAir;
+        _settings.Transparent = _transparent.Checked;
+        _settings.Layout = CurrentLayout;
+        _settings.TwoColumns = TwoColumns;
+        _settings.Clock12HourFormat = _twelveHour.Checked;
+        _settings.ShowClockHands = _showHands.Checked;
+        _settings.Background = _bgColor.Color;
+        _settings.OnAirColor = _onColor.Color;
+        _settings.OffAirColor = _offColor.Color;
+        _settings.Logo = _logoField.Text.Trim();
+        _settings.InfoText = _infoText.Text;
+        _settings.FullscreenScreen = SelectedScreen.DeviceName;
+        _settings.Fullscreen = _fullscreen != null;
+        _settings.CountdownText = _countdownText.Text;
+        _settings.CountDownTime = DateTime.Today + _countdownTime.Value;
+        _settings.CountdownEnable = _countdownEnable.Checked;
+        _settings.AutoOnAir = _autoOnAir.Checked;
+        _settings.EnableHttp = _webEnable.Checked;
+        _settings.Port = (int)_port.Value;
         var bounds = WindowState == FormWindowState.Normal ? Bounds : RestoreBounds;
-        _s.WindowX = bounds.X;
-        _s.WindowY = bounds.Y;
-        _s.WindowWidth = bounds.Width;
-        _s.WindowHeight = bounds.Height;
-        _s.Maximized = WindowState == FormWindowState.Maximized;
+        _settings.WindowX = bounds.X;
+        _settings.WindowY = bounds.Y;
+        _settings.WindowWidth = bounds.Width;
+        _settings.WindowHeight = bounds.Height;
+        _settings.Maximized = WindowState == FormWindowState.Maximized;
     }
 
     private void SaveSoon()
@@ -443,7 +443,7 @@ public sealed class MainForm : Form
     {
         if (_loading) return;
         CollectSettings();
-        _s.Save();
+        _settings.Save();
     }
 
     private bool TwoColumns => _columns.Value == 1;
@@ -495,7 +495,7 @@ public sealed class MainForm : Form
             }
             _ndiVersion = NdiLib.Version();
         }
-        catch (System.DllNotFoundException) { _ndiError = "NDI 6 runtime not found – install the NDI 6 Runtime from ndi.video"; }
+        catch (DllNotFoundException) { _ndiError = "NDI 6 runtime not found – install the NDI 6 Runtime from ndi.video"; }
         catch (Exception ex) { _ndiError = "NDI unavailable: " + ex.Message; }
     }
 
@@ -507,7 +507,7 @@ public sealed class MainForm : Form
         if (_ndiError != null) return;
         try
         {
-            _sender = new NdiSender(string.IsNullOrWhiteSpace(_s.SourceName) ? "Studio Clock" : _s.SourceName,
+            _sender = new NdiSender(string.IsNullOrWhiteSpace(_settings.SourceName) ? "Studio Clock" : _settings.SourceName,
                 false, null);
         }
         catch (Exception ex) { _senderError = ex.Message; }
@@ -517,8 +517,8 @@ public sealed class MainForm : Form
     private void CommitSourceName()
     {
         var name = string.IsNullOrWhiteSpace(_sourceName.Text) ? "Studio Clock" : _sourceName.Text.Trim();
-        if (name == _s.SourceName && _sender != null) return;
-        _s.SourceName = name;
+        if (name == _settings.SourceName && _sender != null) return;
+        _settings.SourceName = name;
         if (_sourceName.Text != name) _sourceName.Text = name;
         RecreateSender();
         SaveSoon();
@@ -550,7 +550,7 @@ public sealed class MainForm : Form
         else
         {
             int connections = _sender.Connections();
-            bool onProgram = _sender.Tally().Item1;
+            bool onProgram = _sender.Tally().OnProgram;
             _ndiStatus.LightColor = connections > 0 ? Theme.Ok : Theme.TextDim;
             string receivers = connections switch { 1 => "1 receiver", 0 => "no receivers", _ => $"{connections} receivers" };
             _ndiStatus.Text = "NDI \"" + _sender.Name + "\"  ·  " + receivers + (onProgram ? "  ·  on program" : "");
@@ -911,13 +911,13 @@ public sealed class MainForm : Form
 
     private void RestoreWindowBounds()
     {
-        if (_s.WindowWidth <= 0 || _s.WindowHeight <= 0) return;
-        var rect = new Rectangle(_s.WindowX, _s.WindowY, Math.Max(_s.WindowWidth, MinimumSize.Width), Math.Max(_s.WindowHeight, MinimumSize.Height));
+        if (_settings.WindowWidth <= 0 || _settings.WindowHeight <= 0) return;
+        var rect = new Rectangle(_settings.WindowX, _settings.WindowY, Math.Max(_settings.WindowWidth, MinimumSize.Width), Math.Max(_settings.WindowHeight, MinimumSize.Height));
         bool onScreen = Screen.AllScreens.Any(s => s.WorkingArea.IntersectsWith(rect));
         if (!onScreen) return;
         StartPosition = FormStartPosition.Manual;
         Bounds = rect;
-        if (_s.Maximized) WindowState = FormWindowState.Maximized;
+        if (_settings.Maximized) WindowState = FormWindowState.Maximized;
     }
 
     private void Shutdown()
