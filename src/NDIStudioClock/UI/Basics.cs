@@ -450,9 +450,9 @@ public sealed class LabeledRow : Control
     {
         base.OnLayout(e);
         float dpi = DeviceDpi / 96f;
-        int cw = (int)(CaptionWidth * dpi);
+        int captionWidth = (int)(CaptionWidth * dpi);
         int gap = (int)(8 * dpi);
-        _label.SetBounds(0, 0, cw, Height);
+        _label.SetBounds(0, 0, captionWidth, Height);
         int right = Width;
         if (_trailing != null)
         {
@@ -463,10 +463,10 @@ public sealed class LabeledRow : Control
         }
         // The main control never gets less than 40 px. If ControlWidth is set, it caps the width
         // at that many 96-dpi pixels.
-        int cw2 = Math.Max(40, right - cw - gap);
+        int controlWidth = Math.Max(40, right - captionWidth - gap);
         if (ControlWidth > 0)
-            cw2 = Math.Min(cw2, (int)(ControlWidth * dpi));
-        _control.SetBounds(cw + gap, (Height - _control.Height) / 2, cw2, _control.Height);
+            controlWidth = Math.Min(controlWidth, (int)(ControlWidth * dpi));
+        _control.SetBounds(captionWidth + gap, (Height - _control.Height) / 2, controlWidth, _control.Height);
     }
 
     protected override void OnPaint(PaintEventArgs e) => e.Graphics.Clear(BackColor);
@@ -565,9 +565,9 @@ public sealed class ColorSwatch : Control
         g.Clear(BackColor);
         g.SmoothingMode = Drawing.Drawing2D.SmoothingMode.AntiAlias;
         float dpi = DeviceDpi / 96f;
-        int fontPart = (int)(16 * dpi);
+        int captionHeight = (int)(16 * dpi);
         // The swatch takes the height minus a 16 px caption strip and a 4 px gap, both at 96 dpi.
-        var swatch = new Drawing.RectangleF(0.5f, 0.5f, Width - 1, Height - fontPart - 4 * dpi);
+        var swatch = new Drawing.RectangleF(0.5f, 0.5f, Width - 1, Height - captionHeight - 4 * dpi);
         using (var path = Theme.RoundedRect(swatch, 6 * dpi))
         {
             using (var fill = new Drawing.SolidBrush(_color))
@@ -583,7 +583,7 @@ public sealed class ColorSwatch : Control
         TextRenderer.DrawText(g, hex, Theme.SmallBold, Drawing.Rectangle.Round(swatch),
             Theme.WithAlpha(onColor, 200), TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
         TextRenderer.DrawText(g, Text, Font,
-            new Drawing.Rectangle(0, Height - fontPart, Width, fontPart),
+            new Drawing.Rectangle(0, Height - captionHeight, Width, captionHeight),
             Theme.TextMuted, TextFormatFlags.HorizontalCenter | TextFormatFlags.Bottom | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPadding);
     }
 
