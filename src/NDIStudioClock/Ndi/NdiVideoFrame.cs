@@ -51,8 +51,7 @@ public sealed class NdiVideoFrame : IDisposable
         if (Native.p_data != IntPtr.Zero)
         {
             Marshal.FreeHGlobal(Native.p_data);
-            // Cast to long to match the pressure added at construction.
-            GC.RemoveMemoryPressure((long)Stride * Height);
+            GC.RemoveMemoryPressure(Stride * Height);
             // Zeroing the pointer makes a second Dispose, including from the finalizer, do
             // nothing.
             Native.p_data = IntPtr.Zero;
